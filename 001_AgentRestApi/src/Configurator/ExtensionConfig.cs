@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace AgentRestApi.Configurator
+{
+    public class ExtensionConfig
+    {
+        public ExtensionConfig(int configID, List<ConfigFilter> sitesToMonitor)
+        {
+            ConfigID = configID;
+            SitesToMonitor = sitesToMonitor;
+        }
+
+        public int ConfigID { get; }
+        public List<ConfigFilter> SitesToMonitor { get; }
+
+        public void AddSiteToMonitor(ConfigFilter filter)
+        {
+            SitesToMonitor.Add(filter);
+        }
+    }
+}

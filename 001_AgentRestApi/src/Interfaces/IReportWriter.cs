@@ -1,0 +1,9 @@
+using AgentRestApi.Report;
+
+namespace AgentRestApi.Interfaces
+{
+    internal interface IReportWriter
+    {
+        void WriteReport(ReportContent reportContent);
+    }
+}
