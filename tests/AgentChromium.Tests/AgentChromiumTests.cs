@@ -77,12 +77,13 @@ namespace AgentChromium.Tests
 		{
 			Assert.Equal("exit", Send("{'command':'exit'}")["data"]);
 			Assert.Equal("that is not a command", Send("{'command':'reload'}")["data"]);
+			Assert.Equal("exit", Send("{'command':'exit','data':'Grüße, 東京'}", inTwoReads: true)["data"]);
 		}
 
 		/// <summary>
 		/// Writes one framed message to the program's stdin, keeping it open as Chrome does, and reads the framed reply.
 		/// </summary>
-		private static JObject Send(string message)
+		private static JObject Send(string message, bool inTwoReads = false)
 		{
 			using (var program = Start("AgentChromium.exe"))
 			{
@@ -90,7 +91,11 @@ namespace AgentChromium.Tests
 				var frame = new byte[4 + bytes.Length];
 				BitConverter.GetBytes(bytes.Length).CopyTo(frame, 0);
 				bytes.CopyTo(frame, 4);
-				program.StandardInput.BaseStream.Write(frame, 0, frame.Length);
+				var half = inTwoReads ? frame.Length / 2 : frame.Length;
+				program.StandardInput.BaseStream.Write(frame, 0, half);
+				program.StandardInput.BaseStream.Flush();
+				Task.Delay(500).Wait();
+				program.StandardInput.BaseStream.Write(frame, half, frame.Length - half);
 				program.StandardInput.BaseStream.Flush();
 
 				var reply = new BinaryReader(program.StandardOutput.BaseStream);

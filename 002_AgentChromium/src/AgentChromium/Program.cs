@@ -58,16 +58,14 @@ namespace AgentChromium
 			stream.Read(bytes, 0, 4);
 			int length = BitConverter.ToInt32(bytes, 0);
 
-			var buffer = new char[length];
-			using (var sr = new StreamReader(stream))
+			var buffer = new byte[length];
+			int count = 0, read;
+			while (count < length && (read = stream.Read(buffer, count, length - count)) > 0)
 			{
-				while (sr.Peek() >= 0)
-				{
-					sr.Read(buffer, 0, buffer.Length);
-				}
+				count += read;
 			}
 
-			return JsonConvert.DeserializeObject<JObject>(new string(buffer));
+			return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(buffer, 0, count));
 		}
 
 		private static void Write(JToken data)
