@@ -91,12 +91,16 @@ namespace AgentChromium.Tests
 				var frame = new byte[4 + bytes.Length];
 				BitConverter.GetBytes(bytes.Length).CopyTo(frame, 0);
 				bytes.CopyTo(frame, 4);
+				var stdin = program.StandardInput.BaseStream;
 				var half = inTwoReads ? frame.Length / 2 : frame.Length;
-				program.StandardInput.BaseStream.Write(frame, 0, half);
-				program.StandardInput.BaseStream.Flush();
-				Task.Delay(500).Wait();
-				program.StandardInput.BaseStream.Write(frame, half, frame.Length - half);
-				program.StandardInput.BaseStream.Flush();
+				stdin.Write(frame, 0, half);
+				stdin.Flush();
+				if (inTwoReads)
+				{
+					Task.Delay(500).Wait();
+					stdin.Write(frame, half, frame.Length - half);
+					stdin.Flush();
+				}
 
 				var reply = new BinaryReader(program.StandardOutput.BaseStream);
 				var length = reply.ReadInt32();
