@@ -3,7 +3,7 @@
 # (4-byte little-endian length, then UTF-8), pipes it into the built AgentChromium.exe and prints
 # the reply without its length prefix.
 set -e
-exe="$(dirname "$0")/../002_AgentChromium/src/AgentChromium/bin/Debug/net48/AgentChromium.exe"
+exe="$(dirname "$0")/../src/AgentChromium/bin/Debug/net48/AgentChromium.exe"
 len=$(printf %s "$1" | wc -c)
 {
 	printf "$(printf '\\x%02x' $((len & 255)) $((len >> 8 & 255)) $((len >> 16 & 255)) $((len >> 24 & 255)))"
