@@ -19,7 +19,7 @@ namespace AgentRestApi.Configurator
         public Configurator()
         {
             string registryKeyName = ConfigurationManager.AppSettings["RegistryKey"];
-            string path = @"Software\\Lanleno\\" + registryKeyName;
+            string path = @"Software\Lanleno\" + registryKeyName;
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path);
             webServerPort = registryKey.GetValue("WebServerPort").ToString();
         }
@@ -74,8 +74,7 @@ namespace AgentRestApi.Configurator
 
         private async Task<string> ReadConfigId()
         {
-            var configIdUriString = "http://localhost:"+webServerPort+"/wbm/id";
-            var configIdUri = new Uri(configIdUriString);
+            var configIdUri = new Uri("http://localhost:"+webServerPort+"/wbm/id");
             var configId = "";
             try
             {

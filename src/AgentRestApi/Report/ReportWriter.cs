@@ -16,7 +16,7 @@ namespace AgentRestApi.Report
         public ReportWriter()
         {
             string registryKeyName = ConfigurationManager.AppSettings["RegistryKey"];
-            string path = @"Software\\Lanleno\\" + registryKeyName;
+            string path = @"Software\Lanleno\" + registryKeyName;
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path);
             webServerPort = registryKey.GetValue("WebServerPort").ToString();
         }
@@ -29,7 +29,7 @@ namespace AgentRestApi.Report
 
             while (!success && numTries < 20)
             {
-                if (SendReport(reportContent).Result == true)
+                if (SendReport(reportContent).Result)
                     success = true;
                 else
                     numTries++;
