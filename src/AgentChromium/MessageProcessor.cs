@@ -17,9 +17,9 @@ namespace AgentChromium
 
 		public JObject ProcessMessage(JObject data)
 		{
-			string str = data["command"].Value<string>();
+			string command = data["command"].Value<string>();
 			var ret = new JObject();
-			switch (str)
+			switch (command)
 			{
 				case "getConfig":
 				{

@@ -69,8 +69,8 @@ namespace AgentChromium
 
 		private static void Write(JToken data)
 		{
-			string str = data.ToString(Formatting.None);
-			var bytes = Encoding.UTF8.GetBytes(str);
+			string json = data.ToString(Formatting.None);
+			var bytes = Encoding.UTF8.GetBytes(json);
 			var stream = Console.OpenStandardOutput();
 			stream.WriteByte((byte) ((bytes.Length >> 0) & 0xFF));
 			stream.WriteByte((byte) ((bytes.Length >> 8) & 0xFF));

@@ -6,11 +6,11 @@ namespace AgentRestApi.AgentCommunication
 {
 	class AgentRestAPILink : IAgentCommunicationLink
 	{
-		private AgentRestApiFacade AgentRestApi = new AgentRestApiFacade();
+		private AgentRestApiFacade _agentRestApi = new AgentRestApiFacade();
 
 		public JObject ReadConfig(int prevConfigId)
 		{
-			return AgentRestApi.ReadConfigAsJson(prevConfigId);
+			return _agentRestApi.ReadConfigAsJson(prevConfigId);
 		}
 
 		public void WriteReportData(JToken reportData)
@@ -32,7 +32,7 @@ namespace AgentRestApi.AgentCommunication
 				ticks,
 				(string)reportData["browser"]);
 
-			AgentRestApi.WriteReport(reportContent);
+			_agentRestApi.WriteReport(reportContent);
 		}
 	}
 }

@@ -113,10 +113,10 @@ namespace AgentRestApi.Configurator
                     var lineIndex = i;
                     while (lineIndex <= lines.Length)
                     {
-                        var filterName2 = lineIndex < lines.Length
+                        var lineFilterName = lineIndex < lines.Length
                             ? Regex.Match(lines[lineIndex], @"[^.]*\.[^.]*\.([^.]*)\.").Groups[1].Value
                             : "";
-                        if (filterName != filterName2)
+                        if (filterName != lineFilterName)
                         {
                             i = lineIndex - 1;
                             break;
