@@ -8,11 +8,11 @@ namespace AgentRestApi.AgentCommunication
 	public interface IAgentCommunicationLink
 	{
 		/// <summary>
-		/// Reads the User Reqeust and used Agent Filters configuration
+		/// Reads the User Request and used Agent Filters configuration
 		/// or returns null if the configuration has not been changed.
 		/// </summary>
 		/// <param name="prevConfigId">Id of configuration, that was read by the client previously</param>
-		/// <returns>User Reqeust and used Agent Filters configuration</returns>
+		/// <returns>User Request and used Agent Filters configuration</returns>
 		JObject ReadConfig(int prevConfigId);
 
 		/// <summary>
